@@ -414,7 +414,7 @@ internal sealed partial class ConfigurationGuiTemplates
         if (text != null) text.text = label;
     }
 
-    internal static void Stretch(RectTransform rect, float left, float right, float top, float bottom)
+    internal static void Stretch(RectTransform rect, float left = 0f, float right = 0f, float top = 0f, float bottom = 0f)
     {
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;

@@ -1,0 +1,340 @@
+// Stand-in for the game (Valheim) settings screen: Settings, TabHandler, the settings tabs and their helpers,
+// plain behaviours that let the project's code run; not the game.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Valheim.SettingsGui;
+
+public class Settings : MonoBehaviour
+{
+    public static Settings instance;
+    // Saved settings values (the game's player prefs), kept for the process.
+    static readonly Dictionary<string, float> s_prefs = new Dictionary<string, float>();
+
+    [SerializeField] private Button m_backButton;
+    [SerializeField] private Button m_okButton;
+    [SerializeField] private GameObject[] m_tabKeyHints;
+    bool m_navigationBlocked;
+    bool m_closing;
+    int m_pendingOk;
+
+    public bool IsNavigationBlocked => m_navigationBlocked;
+
+    public static float GetPref(string key, float def) => s_prefs.TryGetValue(key, out var v) ? v : def;
+    public static void SetPref(string key, float value) => s_prefs[key] = value;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        m_backButton.onClick.AddListener(OnBack);
+        m_okButton.onClick.AddListener(OnOk);
+        var tabs = GetComponentInChildren<TabHandler>(true);
+        if (tabs != null) tabs.ActiveTabChanged += OnTabChanged;
+        Localization.instance.Localize(transform);
+    }
+
+    private void Start()
+    {
+        foreach (var tab in GetComponentsInChildren<ISettingsTab>(true)) tab.Initialize();
+    }
+
+    private void OnDestroy()
+    {
+        foreach (var tab in GetComponentsInChildren<ISettingsTab>(true)) tab.Terminate();
+        if (instance == this) instance = null;
+    }
+
+    private void Update()
+    {
+        var gamepad = ZInput.IsGamepadActive();
+        if (m_tabKeyHints != null)
+            foreach (var hint in m_tabKeyHints)
+                if (hint != null && hint.activeSelf != gamepad) hint.SetActive(gamepad);
+        if (m_closing || m_navigationBlocked || UnifiedPopup.IsVisible() || UnifiedPopup.WasVisibleThisFrame()) return;
+        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) OnBack();
+    }
+
+    public void BlockNavigation(bool block) => m_navigationBlocked = block;
+
+    void OnTabChanged(TabHandler handler, int index)
+    {
+        var page = handler.m_tabs[index].m_page;
+        if (page == null) return;
+        foreach (var tab in page.GetComponentsInChildren<ISettingsTab>(true)) tab.OnTabOpen(m_backButton, m_okButton);
+    }
+
+    void OnBack()
+    {
+        if (m_closing) return;
+        foreach (var tab in GetComponentsInChildren<ISettingsTab>(true)) tab.OnBack();
+        Close();
+    }
+
+    void OnOk()
+    {
+        if (m_closing || m_pendingOk > 0) return;
+        var tabs = GetComponentsInChildren<ISettingsTab>(true);
+        m_pendingOk = tabs.Length + 1;
+        foreach (var tab in tabs)
+        {
+            var called = false;
+            tab.OnOkAsync(() =>
+            {
+                if (called) return;
+                called = true;
+                OkCompleted();
+            });
+        }
+        OkCompleted();
+    }
+
+    void OkCompleted()
+    {
+        if (--m_pendingOk == 0) Close();
+    }
+
+    void Close()
+    {
+        m_closing = true;
+        Destroy(gameObject);
+    }
+}
+
+public class TabHandler : MonoBehaviour
+{
+    [Serializable]
+    public class Tab
+    {
+        public Button m_button;
+        public RectTransform m_page;
+        public bool m_default;
+        public UnityEvent m_onClick = new UnityEvent();
+    }
+
+    public List<Tab> m_tabs = new List<Tab>();
+    int m_selected = -1;
+    public event Action<TabHandler, int> ActiveTabChanged;
+
+    private void Awake()
+    {
+        var first = 0;
+        for (var i = 0; i < m_tabs.Count; i++)
+        {
+            var index = i;
+            if (m_tabs[i].m_button != null) m_tabs[i].m_button.onClick.AddListener(() => SetActiveTab(index));
+            if (m_tabs[i].m_default && first == 0) first = i;
+        }
+        if (m_tabs.Count > 0) SetActiveTab(first);
+    }
+
+    private void Update()
+    {
+        if (!ZInput.IsGamepadActive() || m_tabs.Count == 0 || (Settings.instance && Settings.instance.IsNavigationBlocked)) return;
+        if (ZInput.GetButtonDown("JoyTabLeft")) SetActiveTab((m_selected + m_tabs.Count - 1) % m_tabs.Count);
+        else if (ZInput.GetButtonDown("JoyTabRight")) SetActiveTab((m_selected + 1) % m_tabs.Count);
+    }
+
+    public int GetActiveTab() => m_selected;
+
+    public void SetActiveTab(int index)
+    {
+        m_selected = index;
+        for (var i = 0; i < m_tabs.Count; i++)
+            if (m_tabs[i].m_page != null) m_tabs[i].m_page.gameObject.SetActive(i == index);
+        m_tabs[index].m_onClick?.Invoke();
+        ActiveTabChanged?.Invoke(this, index);
+    }
+}
+
+// Shows the shared tooltip while the pointer is over its control.
+public class SettingsTooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+{
+    public GameObject m_tooltip;
+    public string m_text;
+
+    public void OnPointerEnter(PointerEventData eventData)
+    {
+        if (m_tooltip == null) return;
+        var text = m_tooltip.GetComponentInChildren<TMP_Text>(true);
+        if (text != null) text.text = Localization.instance.Localize(m_text);
+        m_tooltip.SetActive(true);
+    }
+
+    public void OnPointerExit(PointerEventData eventData)
+    {
+        if (m_tooltip != null) m_tooltip.SetActive(false);
+    }
+
+    private void OnDisable() => OnPointerExit(null);
+}
+
+// Shows a control's gamepad key hint while the gamepad is in use.
+public class UIGamePad : MonoBehaviour
+{
+    public GameObject m_hint;
+    public string m_zinputKey;
+
+    private void Update()
+    {
+        var gamepad = ZInput.IsGamepadActive();
+        if (m_hint != null && m_hint.activeSelf != gamepad) m_hint.SetActive(gamepad);
+    }
+}
+
+// Scrolls its ScrollRect so that the selected control below its content stays in view.
+public class ScrollRectEnsureVisible : MonoBehaviour
+{
+    ScrollRect m_scrollRect;
+
+    private void Awake() => m_scrollRect = GetComponent<ScrollRect>();
+
+    private void Update()
+    {
+        var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+        var content = m_scrollRect != null ? m_scrollRect.content : null;
+        var viewport = m_scrollRect != null ? m_scrollRect.viewport : null;
+        if (selected == null || content == null || viewport == null || !selected.transform.IsChildOf(content)) return;
+        var target = (RectTransform)selected.transform;
+        var corners = new Vector3[4];
+        target.GetWorldCorners(corners);
+        // Distance below the content's top edge, in content units.
+        var top = content.rect.yMax - content.InverseTransformPoint(corners[1]).y;
+        var bottom = content.rect.yMax - content.InverseTransformPoint(corners[0]).y;
+        var offset = content.anchoredPosition.y;
+        var height = viewport.rect.height;
+        if (top < offset) offset = top;
+        else if (bottom > offset + height) offset = bottom - height;
+        content.anchoredPosition = new Vector2(content.anchoredPosition.x, offset);
+    }
+}
+
+namespace Valheim.SettingsGui
+{
+    public delegate void OkActionCompletedHandler();
+
+    public interface ISettingsTab
+    {
+        event Action<string, int> SharedSettingChanged;
+        void Initialize();
+        void Terminate();
+        void OnTabOpen(Button backButton, Button okButton);
+        void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback);
+        void OnBack();
+        void OnSharedSettingChanged(string setting, int value);
+    }
+
+    // Common plumbing of the game's tabs: values load on Initialize and save on OK.
+    public abstract class SettingsTabBase : MonoBehaviour, ISettingsTab
+    {
+        public event Action<string, int> SharedSettingChanged;
+        public abstract void Initialize();
+        public void Terminate() { }
+        public virtual void OnTabOpen(Button backButton, Button okButton) { }
+        public virtual void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback)
+        {
+            Save();
+            okActionCompletedCallback?.Invoke();
+        }
+        public virtual void OnBack() { }
+        public void OnSharedSettingChanged(string setting, int value) { }
+        protected abstract void Save();
+        protected static void Load(Toggle t, string key, bool def) { if (t) t.SetIsOnWithoutNotify(Settings.GetPref(key, def ? 1 : 0) != 0); }
+        protected static void Load(Slider s, string key, float def) { if (s) s.SetValueWithoutNotify(Settings.GetPref(key, def)); }
+        protected static void Load(TMP_Dropdown d, string key, int def) { if (d) d.SetValueWithoutNotify((int)Settings.GetPref(key, def)); }
+        protected static void Save(Toggle t, string key) { if (t) Settings.SetPref(key, t.isOn ? 1 : 0); }
+        protected static void Save(Slider s, string key) { if (s) Settings.SetPref(key, s.value); }
+        protected static void Save(TMP_Dropdown d, string key) { if (d) Settings.SetPref(key, d.value); }
+    }
+
+    public class GameplaySettings : SettingsTabBase
+    {
+        public Toggle m_toggleRun;
+        public Button m_resetTutorial;
+        public Button m_radialSettingsButton;
+        public Slider m_autoBackups;
+        public GameObject m_radialPanel;
+        public static int s_tutorialResets;
+
+        private void Awake()
+        {
+            if (m_radialSettingsButton && m_radialPanel)
+                m_radialSettingsButton.onClick.AddListener(() => m_radialPanel.SetActive(!m_radialPanel.activeSelf));
+        }
+
+        // Wired as the button's persistent listener in the prefab.
+        public static void ResetTutorials()
+        {
+            s_tutorialResets++;
+            Debug.Log("Tutorials reset");
+        }
+
+        public override void Initialize()
+        {
+            Load(m_toggleRun, "AlwaysRun", false);
+            Load(m_autoBackups, "AutoBackups", 4);
+        }
+
+        protected override void Save()
+        {
+            Save(m_toggleRun, "AlwaysRun");
+            Save(m_autoBackups, "AutoBackups");
+        }
+    }
+
+    public class AudioSettings : SettingsTabBase
+    {
+        public Slider m_volumeSlider;
+        public Toggle m_continousMusic;
+
+        public override void Initialize()
+        {
+            Load(m_volumeSlider, "MasterVolume", 1f);
+            Load(m_continousMusic, "ContinousMusic", true);
+        }
+
+        protected override void Save()
+        {
+            Save(m_volumeSlider, "MasterVolume");
+            Save(m_continousMusic, "ContinousMusic");
+        }
+    }
+
+    public class GraphicsSettings : SettingsTabBase
+    {
+        public TMP_Dropdown m_renderScaleDropdown;
+        public ScrollRectEnsureVisible m_settingsListScrollRectEnsureVisible;
+
+        public override void Initialize() => Load(m_renderScaleDropdown, "RenderScale", 2);
+        protected override void Save() => Save(m_renderScaleDropdown, "RenderScale");
+
+        // Applying graphics takes a frame, so OK hears back one frame later.
+        public override void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback)
+        {
+            Save();
+            var host = Settings.instance;
+            if (host != null && host.isActiveAndEnabled) host.StartCoroutine(CallBackNextFrame(okActionCompletedCallback));
+            else okActionCompletedCallback?.Invoke();
+        }
+
+        static IEnumerator CallBackNextFrame(OkActionCompletedHandler callback)
+        {
+            yield return null;
+            callback?.Invoke();
+        }
+    }
+
+    public class RadialSettings : SettingsTabBase
+    {
+        public TMP_Dropdown m_radialSize;
+
+        public override void Initialize() => Load(m_radialSize, "RadialSize", 1);
+        protected override void Save() => Save(m_radialSize, "RadialSize");
+    }
+}
