@@ -232,7 +232,7 @@ namespace Example
             return words;
         }
 
-        static GameObject Find(string path)
+        internal static GameObject Find(string path)
         {
             IEnumerable<Transform> scope = SceneRoots();
             Transform found = null;
@@ -288,8 +288,11 @@ namespace Example
             if (button) return $" [button{Label(item)}]{Interactable(button)}";
             var text = item.GetComponent<TMP_Text>();
             if (text) return text.text.Length > 0 && !InControl(item) ? $" \"{text.text}\"" : null;
+            var scroll = item.GetComponent<ScrollRect>();
+            if (scroll && scroll.content) return $" [scrolled {scroll.content.anchoredPosition.y:0.#} down]";
+            if (item.name == "selected") return " [selected]";
             var image = item.GetComponent<Image>();
-            if (image && item.name == "Fill") return $" [colour {ColorUtility.ToHtmlStringRGBA(image.color)}]";
+            if (image && item.transform.parent.name == "Swatch") return $" [colour {ColorUtility.ToHtmlStringRGBA(image.color)}]";
             return item.name.StartsWith("Row:", StringComparison.Ordinal) || item.GetComponent<Canvas>() ? "" : null;
         }
 

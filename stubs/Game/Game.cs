@@ -16,7 +16,6 @@ public static class ZInput
     {
         { "JoyButtonA", KeyCode.JoystickButton0 }, { "JoyButtonB", KeyCode.JoystickButton1 },
         { "JoyButtonX", KeyCode.JoystickButton2 }, { "JoyButtonY", KeyCode.JoystickButton3 },
-        { "JoyTabLeft", KeyCode.JoystickButton4 }, { "JoyTabRight", KeyCode.JoystickButton5 },
     };
 
     public static bool IsGamepadActive() => s_gamepadActive;
@@ -35,35 +34,34 @@ public class Localization
     public static event Action OnLanguageChange;
 
     static readonly string[] s_languages = { "English", "Japanese" };
-    // key: English, Japanese
-    static readonly Dictionary<string, string[]> s_gameWords = new Dictionary<string, string[]>
+    // key|English|Japanese
+    static readonly string[] s_gameWords =
     {
-        { "menu_start", new[] { "Start game", "ゲーム開始" } },
-        { "menu_settings", new[] { "Settings", "設定" } },
-        { "menu_feedback", new[] { "Feedback", "フィードバック" } },
-        { "menu_back", new[] { "Back", "戻る" } },
-        { "menu_ok", new[] { "OK", "OK" } },
-        { "menu_yes", new[] { "Yes", "はい" } },
-        { "menu_no", new[] { "No", "いいえ" } },
-        { "settings_gameplay", new[] { "Gameplay", "ゲームプレイ" } },
-        { "settings_audio", new[] { "Audio", "オーディオ" } },
-        { "settings_graphics", new[] { "Graphics", "グラフィック" } },
-        { "settings_run", new[] { "Always run", "常に走る" } },
-        { "settings_run_tooltip", new[] { "Run without holding the run key.", "走るキーを押さずに走ります。" } },
-        { "settings_resettutorial", new[] { "Reset tutorials", "チュートリアルをリセット" } },
-        { "settings_radial", new[] { "Radial menu", "ラジアルメニュー" } },
-        { "settings_radialsize", new[] { "Radial size", "ラジアルの大きさ" } },
-        { "settings_autobackups", new[] { "Auto backups", "自動バックアップ" } },
-        { "settings_volume", new[] { "Master volume", "全体の音量" } },
-        { "settings_continousmusic", new[] { "Continuous music", "音楽を流し続ける" } },
-        { "settings_renderscale", new[] { "Render scale", "描画スケール" } },
-        { "settings_vsync", new[] { "VSync", "垂直同期" } },
-        { "settings_bloom", new[] { "Bloom", "ブルーム" } },
-        { "settings_small", new[] { "Small", "小" } },
-        { "settings_medium", new[] { "Medium", "中" } },
-        { "settings_large", new[] { "Large", "大" } },
-        { "feedback_subject", new[] { "Subject", "件名" } },
-        { "piece_portal_tag", new[] { "Tag", "タグ" } },
+        "menu_start|Start game|ゲーム開始",
+        "menu_settings|Settings|設定",
+        "menu_back|Back|戻る",
+        "menu_ok|OK|OK",
+        "menu_yes|Yes|はい",
+        "menu_no|No|いいえ",
+        "settings_gameplay|Gameplay|ゲームプレイ",
+        "settings_audio|Audio|オーディオ",
+        "settings_graphics|Graphics|グラフィック",
+        "settings_run|Always run|常に走る",
+        "settings_run_tooltip|Run without holding the run key.|走るキーを押さずに走ります。",
+        "settings_resettutorial|Reset tutorials|チュートリアルをリセット",
+        "settings_radial|Radial menu|ラジアルメニュー",
+        "settings_radialsize|Radial size|ラジアルの大きさ",
+        "settings_autobackups|Auto backups|自動バックアップ",
+        "settings_volume|Master volume|全体の音量",
+        "settings_continousmusic|Continuous music|音楽を流し続ける",
+        "settings_renderscale|Render scale|描画スケール",
+        "settings_vsync|VSync|垂直同期",
+        "settings_bloom|Bloom|ブルーム",
+        "settings_small|Small|小",
+        "settings_medium|Medium|中",
+        "settings_large|Large|大",
+        "feedback_subject|Subject|件名",
+        "piece_portal_tag|Tag|タグ",
     };
     static readonly Regex s_token = new Regex(@"\$(\w+)");
 
@@ -76,11 +74,7 @@ public class Localization
     public string GetSelectedLanguage() => m_language;
     public List<string> GetLanguages() => new List<string>(s_languages);
 
-    public void SetLanguage(string language)
-    {
-        if (!SetupLanguage(language)) return;
-        OnLanguageChange?.Invoke();
-    }
+    public void SetLanguage(string language) { if (SetupLanguage(language)) OnLanguageChange?.Invoke(); }
 
     // Loads the game's own words of a language; words added by others are dropped.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -90,7 +84,7 @@ public class Localization
         if (index < 0) return false;
         m_language = language;
         m_words = new Dictionary<string, string>();
-        foreach (var pair in s_gameWords) m_words[pair.Key] = pair.Value[index];
+        foreach (var parts in Array.ConvertAll(s_gameWords, x => x.Split('|'))) m_words[parts[0]] = parts[index + 1];
         return true;
     }
 
@@ -103,11 +97,9 @@ public class Localization
         return word != null && m_words.TryGetValue(word, out translated);
     }
 
-    public string Localize(string text)
-    {
-        if (string.IsNullOrEmpty(text)) return text;
-        return s_token.Replace(text, m => m_words.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
-    }
+    // A token is $ and word characters; unknown tokens stay as they are.
+    public string Localize(string text) => string.IsNullOrEmpty(text) ? text
+        : s_token.Replace(text, m => m_words.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
 
     public void Localize(Transform root)
     {
@@ -153,6 +145,7 @@ public class UnifiedPopup : MonoBehaviour
         if (s_instance) s_instance.Show();
     }
 
+    // The frame a popup is removed in still counts as visible for WasVisibleThisFrame.
     public static void Pop()
     {
         if (s_stack.Count == 0) return;
@@ -168,27 +161,25 @@ public class UnifiedPopup : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
-        m_yesButton.onClick.AddListener(() => (Top() as YesNoPopup)?.yesCallback?.Invoke());
-        m_noButton.onClick.AddListener(No);
+        m_yesButton.onClick.AddListener(() => Answer(true));
+        m_noButton.onClick.AddListener(() => Answer(false));
         Show();
     }
 
-    private void OnDestroy()
-    {
-        if (s_instance == this) s_instance = null;
-    }
+    private void OnDestroy() { if (s_instance == this) s_instance = null; }
 
     private void Update()
     {
         if (IsVisible() && s_pushedFrame != Time.frameCount &&
-            (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB"))) No();
+            (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB"))) Answer(false);
     }
 
     static PopupBase Top() => s_stack.Count > 0 ? s_stack[s_stack.Count - 1] : null;
 
-    void No()
+    void Answer(bool yes)
     {
-        if (Top() is YesNoPopup popup && popup.noCallback != null) popup.noCallback();
+        var callback = Top() is YesNoPopup popup ? yes ? popup.yesCallback : popup.noCallback : null;
+        if (callback != null) callback();
         else Pop();
     }
 
@@ -269,10 +260,7 @@ public class FejdStartup : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    private void OnDestroy() { if (instance == this) instance = null; }
 
     public void OnButtonSettings()
     {
@@ -282,11 +270,7 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
-public interface TextReceiver
-{
-    string GetText();
-    void SetText(string text);
-}
+public interface TextReceiver { string GetText(); void SetText(string text); }
 
 namespace GUIFramework
 {
@@ -301,16 +285,9 @@ public class TextInput : MonoBehaviour
     public TMP_Text m_topic;
     private TextReceiver m_queuedSign;
 
-    private void Awake()
-    {
-        instance = this;
-        m_panel.SetActive(false);
-    }
+    private void Awake() { instance = this; m_panel.SetActive(false); }
 
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_panel.activeInHierarchy;
 
@@ -335,23 +312,14 @@ public class TextInput : MonoBehaviour
         m_panel.SetActive(false);
     }
 
-    private void Update()
-    {
-        if (m_panel.activeSelf) UpdateDialog();
-    }
+    private void Update() { if (m_panel.activeSelf) UpdateDialog(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateDialog()
     {
-        if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter))
-        {
-            m_queuedSign?.SetText(m_inputField.text);
-            Hide();
-        }
-        else if (ZInput.GetKeyDown(KeyCode.Escape))
-        {
-            Hide();
-        }
+        var enter = ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter);
+        if (enter) m_queuedSign?.SetText(m_inputField.text);
+        if (enter || ZInput.GetKeyDown(KeyCode.Escape)) Hide();
     }
 }
 
@@ -368,10 +336,7 @@ public class TimedDestruction : MonoBehaviour
 
     private void Awake() => m_end = Time.unscaledTime + m_timeout;
 
-    private void Update()
-    {
-        if (Time.unscaledTime >= m_end) Destroy(gameObject);
-    }
+    private void Update() { if (Time.unscaledTime >= m_end) Destroy(gameObject); }
 }
 
 public class TextsDialog : MonoBehaviour
@@ -388,10 +353,7 @@ public class InventoryGui : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public class Humanoid { }
@@ -410,9 +372,7 @@ public class ZDO
     public ZDO(int prefab) => m_prefab = prefab;
 
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public void Set(int hash, string value) => m_strings[hash] = value;
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 }
 
 public class ZDOMan
@@ -421,28 +381,16 @@ public class ZDOMan
     public static readonly int s_portalPrefab = "portal_wood".GetStableHashCode();
     readonly List<ZDO> m_objects = new List<ZDO>();
 
-    public ZDO CreateNewZDO(int prefab)
-    {
-        var zdo = new ZDO(prefab);
-        m_objects.Add(zdo);
-        return zdo;
-    }
+    public ZDO CreateNewZDO(int prefab) { var zdo = new ZDO(prefab); m_objects.Add(zdo); return zdo; }
 
     public List<ZDO> GetPortals() => m_objects.FindAll(x => x.m_prefab == s_portalPrefab);
 }
 
 public class ZNetView : MonoBehaviour
 {
-    public string m_prefabName = "portal_wood";
     ZDO m_zdo;
 
     internal void SetZDO(ZDO zdo) => m_zdo = zdo;
-
-    private void Awake()
-    {
-        if (m_zdo == null && ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(m_prefabName.GetStableHashCode());
-    }
-
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
 }

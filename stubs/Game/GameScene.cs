@@ -23,9 +23,7 @@ public static class GameScene
         if (IsLoaded) Unload();
         ZDOMan.instance = new ZDOMan();
 
-        var events = Root("EventSystem", false);
-        events.AddComponent<EventSystem>();
-        events.AddComponent<StandaloneInputModule>();
+        Root("EventSystem", false).AddComponent<EventSystem>().gameObject.AddComponent<StandaloneInputModule>();
 
         // Prefabs sit under an inactive holder, so they never wake; the game instantiates copies.
         var holder = Root("_Prefabs", false).transform;
@@ -70,7 +68,6 @@ public static class GameScene
         s_portals = 0;
         Settings.instance = null;
         FejdStartup.instance = null;
-        Menu.instance = null;
         TextInput.instance = null;
         InventoryGui.instance = null;
         ZDOMan.instance = null;
@@ -106,26 +103,21 @@ public static class GameScene
         var panel = Rect("Panel", root, 1300, 900);
         Img(panel, Frame);
         Text(Rect("Title", panel, 600, 50, 0, 420), "Title", "$menu_settings", 32, TextAlignmentOptions.Center);
-
         var tabsRect = Rect("Tabs", panel, 1200, 50, 0, 380);
         tabsRect.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 10;
         var tabs = tabsRect.gameObject.AddComponent<TabHandler>();
         var pages = Stretch("Pages", panel);
         string[] names = { "Gameplay", "Audio", "Graphics" };
-        var hints = new List<GameObject>();
         for (var i = 0; i < names.Length; i++)
         {
-            var button = Button(names[i], tabsRect, "$settings_" + names[i].ToLowerInvariant(), 200, 50, (i - 1) * 210, 0);
             var page = Rect(names[i], pages, 1200, 700, 0, -20);
+            page.gameObject.SetActive(i == 0);
+            var button = Button(names[i], tabsRect, "$settings_" + names[i].ToLowerInvariant(), 200, 50, (i - 1) * 210, 0);
             tabs.m_tabs.Add(new TabHandler.Tab { m_button = button, m_page = page, m_default = i == 0 });
-            if (i != 0 && i != names.Length - 1) continue;
-            // The gamepad's tab keys, shown next to the first and the last tab.
-            var hint = Rect("KeyHint", button.transform, 40, 40, i == 0 ? -125 : 125, 0);
-            Img(hint, Control);
-            Text(hint, "Key", i == 0 ? "LB" : "RB", 20, TextAlignmentOptions.Center);
-            hint.gameObject.SetActive(false);
-            hints.Add(hint.gameObject);
         }
+        // The gamepad's tab keys, next to the first and the last tab.
+        SetPrivate(settings, "m_tabKeyHints", new[] {
+            KeyHint(tabs.m_tabs[0].m_button.transform, "LB", -125), KeyHint(tabs.m_tabs[2].m_button.transform, "RB", 125) });
 
         // Tooltip shared by the controls that have one.
         var tooltip = Rect("Tooltip", panel, 420, 140, 400, 200);
@@ -134,27 +126,28 @@ public static class GameScene
         Text(background, "Text", "", 20, TextAlignmentOptions.TopLeft).margin = new Vector4(8, 8, 8, 8);
         tooltip.gameObject.SetActive(false);
 
-        var gameplay = pages.GetChild(0).gameObject.AddComponent<GameplaySettings>();
         var page0 = pages.GetChild(0);
+        var gameplay = page0.gameObject.AddComponent<GameplaySettings>();
         gameplay.m_toggleRun = Toggle(page0, "AlwaysRun", "$settings_run", -300, 280);
         var tip = gameplay.m_toggleRun.gameObject.AddComponent<SettingsTooltip>();
         tip.m_tooltip = tooltip.gameObject;
         tip.m_text = "$settings_run_tooltip";
         gameplay.m_autoBackups = Slider(page0, "AutoBackups", "$settings_autobackups", -300, 230, 0, 10, true, 4);
         gameplay.m_resetTutorial = Button("ResetTutorial", page0, "$settings_resettutorial", 300, 40, -350, 170);
+        // A persistent listener, copied with the prefab.
         gameplay.m_resetTutorial.onClick.AddListener(GameplaySettings.ResetTutorials);
         gameplay.m_radialSettingsButton = Button("RadialSettingsButton", page0, "$settings_radial", 300, 40, -350, 120);
         var radialPanel = Rect("RadialSettings", page0, 500, 300, 300, 100);
         Img(radialPanel, Frame);
-        var radial = radialPanel.gameObject.AddComponent<RadialSettings>();
-        radial.m_radialSize = Dropdown(radialPanel, "RadialSize", "$settings_radialsize",
-            new[] { "$settings_small", "$settings_medium", "$settings_large" }, 0, 60, 1);
+        radialPanel.gameObject.AddComponent<RadialSettings>().m_radialSize = Dropdown(radialPanel, "RadialSize",
+            "$settings_radialsize", new[] { "$settings_small", "$settings_medium", "$settings_large" }, 0, 60, 0.5f, 1);
         radialPanel.gameObject.SetActive(false);
         gameplay.m_radialPanel = radialPanel.gameObject;
 
-        var audio = pages.GetChild(1).gameObject.AddComponent<AudioSettings>();
-        audio.m_volumeSlider = Slider(pages.GetChild(1), "MasterVolume", "$settings_volume", -300, 280, 0, 1, false, 1);
-        audio.m_continousMusic = Toggle(pages.GetChild(1), "ContinousMusic", "$settings_continousmusic", -300, 230);
+        var page1 = pages.GetChild(1);
+        var audio = page1.gameObject.AddComponent<AudioSettings>();
+        audio.m_volumeSlider = Slider(page1, "MasterVolume", "$settings_volume", -300, 280, 0, 1, false, 1);
+        audio.m_continousMusic = Toggle(page1, "ContinousMusic", "$settings_continousmusic", -300, 230);
 
         var graphics = pages.GetChild(2).gameObject.AddComponent<GraphicsSettings>();
         var list = Stretch("SettingsList", pages.GetChild(2), 20);
@@ -162,57 +155,41 @@ public static class GameScene
         var viewport = Stretch("Viewport", list);
         viewport.offsetMax = new Vector2(-16, 0);
         viewport.gameObject.AddComponent<RectMask2D>();
-        var content = Rect("Content", viewport, 0, 900);
+        var content = Rect("Content", viewport, 0, 900, 0, 0, 1);
         content.anchorMin = new Vector2(0, 1);
-        content.anchorMax = Vector2.one;
         content.pivot = new Vector2(0.5f, 1);
-        content.anchoredPosition = Vector2.zero;
         graphics.m_renderScaleDropdown = Dropdown(content, "RenderScale", "$settings_renderscale",
-            new[] { "50%", "75%", "100%" }, -300, -40, 2);
-        Toggle(content, "VSync", "$settings_vsync", -300, -100);
-        Toggle(content, "Bloom", "$settings_bloom", -300, -860);
-        SetTop(content);
+            new[] { "50%", "75%", "100%" }, -300, -40, 1, 2);
+        Toggle(content, "VSync", "$settings_vsync", -300, -100, 1);
+        Toggle(content, "Bloom", "$settings_bloom", -300, -860, 1);
         scroll.viewport = viewport;
         scroll.content = content;
         scroll.horizontal = false;
-        scroll.vertical = true;
         scroll.verticalScrollbar = Scrollbar("Scrollbar", list, 10);
         graphics.m_settingsListScrollRectEnsureVisible = list.gameObject.AddComponent<ScrollRectEnsureVisible>();
-        pages.GetChild(1).gameObject.SetActive(false);
-        pages.GetChild(2).gameObject.SetActive(false);
 
         var back = Button("Back", panel, "$menu_back", 200, 40, -110, -410);
-        var backHint = Rect("KeyHint", back.transform, 40, 40, -125, 0);
-        Img(backHint, Control);
-        Text(backHint, "Key", "B", 20, TextAlignmentOptions.Center);
-        backHint.gameObject.SetActive(false);
         var pad = back.gameObject.AddComponent<UIGamePad>();
-        pad.m_hint = backHint.gameObject;
+        pad.m_hint = KeyHint(back.transform, "B", -125);
         pad.m_zinputKey = "JoyButtonB";
-        var ok = Button("Ok", panel, "$menu_ok", 200, 40, 110, -410);
         SetPrivate(settings, "m_backButton", back);
-        SetPrivate(settings, "m_okButton", ok);
-        SetPrivate(settings, "m_tabKeyHints", hints.ToArray());
+        SetPrivate(settings, "m_okButton", Button("Ok", panel, "$menu_ok", 200, 40, 110, -410));
         return root.gameObject;
     }
 
-    // Content children are placed from the content's top edge.
-    static void SetTop(RectTransform content)
+    static GameObject KeyHint(Transform button, string key, float x)
     {
-        for (var i = 0; i < content.childCount; i++)
-        {
-            var rect = (RectTransform)content.GetChild(i);
-            var y = rect.anchoredPosition.y;
-            rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 1);
-            rect.anchoredPosition = new Vector2(rect.anchoredPosition.x, y);
-        }
+        var hint = Rect("KeyHint", button, 40, 40, x, 0);
+        Img(hint, Control);
+        Text(hint, "Key", key, 20, TextAlignmentOptions.Center);
+        hint.gameObject.SetActive(false);
+        return hint.gameObject;
     }
 
     static GameObject BuildFeedback(Transform holder)
     {
         var root = Rect("Feedback", holder, 700, 400);
         Img(root, Frame);
-        Text(Rect("Title", root, 600, 50, 0, 160), "Title", "$menu_feedback", 32, TextAlignmentOptions.Center);
         InputField<TMP_InputField>("Subject", root, "$feedback_subject", 500, 36, 0, 60);
         return root.gameObject;
     }
@@ -221,9 +198,8 @@ public static class GameScene
     {
         var root = Rect("TextElement", holder, 400, 30);
         root.anchorMin = root.anchorMax = root.pivot = new Vector2(0, 1);
-        var image = Img(root, Control);
         var button = root.gameObject.AddComponent<Button>();
-        button.targetGraphic = image;
+        button.targetGraphic = Img(root, Control);
         button.transition = Selectable.Transition.ColorTint;
         root.gameObject.AddComponent<ButtonSfx>().m_sfxPrefab = sfx;
         Text(root, "name", "", 20).margin = new Vector4(8, 0, 8, 0);
@@ -251,13 +227,9 @@ public static class GameScene
         var root = Stretch("root", inventory.transform);
         var dialog = inventory.m_textsDialog = Rect("Texts", root, 1000, 700).gameObject.AddComponent<TextsDialog>();
         Img((RectTransform)dialog.transform, Frame);
-        var list = Rect("TextList", dialog.transform, 440, 640, -260, 0);
-        var content = Stretch("Content", list);
-        content.offsetMax = new Vector2(-16, 0);
         dialog.m_elementPrefab = element;
-        dialog.m_leftScrollbar = Scrollbar("LeftScrollbar", list, 12);
+        dialog.m_leftScrollbar = Scrollbar("LeftScrollbar", Rect("TextList", dialog.transform, 440, 640, -260, 0), 12);
         dialog.m_spacing = 30f;
-        Text(Rect("Text", dialog.transform, 500, 640, 230, 0), "Text", "", 22, TextAlignmentOptions.TopLeft);
         root.gameObject.SetActive(false);
     }
 
@@ -290,12 +262,13 @@ public static class GameScene
         return go;
     }
 
-    static RectTransform Rect(string name, Transform parent, float w, float h, float x = 0, float y = 0)
+    static RectTransform Rect(string name, Transform parent, float w, float h, float x = 0, float y = 0, float anchorY = 0.5f)
     {
         var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
         rect.SetParent(parent, false);
         rect.gameObject.layer = parent.gameObject.layer;
-        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
+        rect.anchorMin = rect.anchorMax = new Vector2(0.5f, anchorY);
+        rect.pivot = new Vector2(0.5f, 0.5f);
         rect.sizeDelta = new Vector2(w, h);
         rect.anchoredPosition = new Vector2(x, y);
         return rect;
@@ -311,12 +284,7 @@ public static class GameScene
         return rect;
     }
 
-    static Image Img(RectTransform rect, Color color)
-    {
-        var image = rect.gameObject.AddComponent<Image>();
-        image.color = color;
-        return image;
-    }
+    static Image Img(RectTransform rect, Color color) { var image = rect.gameObject.AddComponent<Image>(); image.color = color; return image; }
 
     static TextMeshProUGUI Text(Transform parent, string name, string value, float size = 24,
         TextAlignmentOptions alignment = TextAlignmentOptions.MidlineLeft)
@@ -338,9 +306,9 @@ public static class GameScene
         return button;
     }
 
-    static Toggle Toggle(Transform parent, string name, string label, float x, float y)
+    static Toggle Toggle(Transform parent, string name, string label, float x, float y, float anchorY = 0.5f)
     {
-        var rect = Rect(name, parent, 400, 36, x, y);
+        var rect = Rect(name, parent, 400, 36, x, y, anchorY);
         var toggle = rect.gameObject.AddComponent<Toggle>();
         var box = Rect("Background", rect, 28, 28);
         box.anchorMin = box.anchorMax = box.pivot = new Vector2(0, 0.5f);
@@ -361,13 +329,9 @@ public static class GameScene
         track.offsetMin = new Vector2(190, 12);
         track.offsetMax = new Vector2(0, -12);
         Img(track, Control);
-        var fill = Stretch("Fill", Stretch("Fill Area", track));
-        Img(fill, Color.white);
-        var handle = Rect("Handle", Stretch("Handle Slide Area", track), 20, 28);
         var slider = rect.gameObject.AddComponent<Slider>();
-        slider.targetGraphic = Img(handle, Color.white);
-        slider.fillRect = fill;
-        slider.handleRect = handle;
+        Img(slider.fillRect = Stretch("Fill", track), Color.white);
+        slider.targetGraphic = Img(slider.handleRect = Rect("Handle", track, 20, 28), Color.white);
         slider.minValue = min;
         slider.maxValue = max;
         slider.wholeNumbers = whole;
@@ -376,9 +340,9 @@ public static class GameScene
     }
 
     static TMP_Dropdown Dropdown(Transform parent, string name, string title, string[] options, float x, float y,
-        int value)
+        float anchorY, int value)
     {
-        var rect = Rect(name, parent, 400, 40, x, y);
+        var rect = Rect(name, parent, 400, 40, x, y, anchorY);
         var dropdown = rect.gameObject.AddComponent<TMP_Dropdown>();
         dropdown.targetGraphic = Img(rect, Control);
         // The game's title above the box.
@@ -387,17 +351,13 @@ public static class GameScene
         caption.rectTransform.offsetMin = new Vector2(10, 0);
         caption.rectTransform.offsetMax = new Vector2(-30, 0);
         Img(Rect("Arrow", rect, 20, 20, 185, 0), Color.white);
-        var template = Stretch("Template", rect);
-        template.anchorMax = new Vector2(1, 0);
-        template.pivot = new Vector2(0.5f, 1);
-        template.sizeDelta = new Vector2(0, 150);
+        // The option list's template, hidden; it would show below the box.
+        var template = dropdown.template = Rect("Template", rect, 400, 150, 0, -95);
         Img(template, Frame);
-        var item = Rect("Item", Stretch("Content", Stretch("Viewport", template)), 400, 30, 0, -15);
-        var itemToggle = item.gameObject.AddComponent<Toggle>();
-        itemToggle.targetGraphic = Img(item, Control);
+        var item = Rect("Item", template, 400, 30, 0, 60);
+        item.gameObject.AddComponent<Toggle>().targetGraphic = Img(item, Control);
         dropdown.itemText = Text(item, "Item Label", "Option", 20);
         template.gameObject.SetActive(false);
-        dropdown.template = template;
         dropdown.captionText = caption;
         dropdown.ClearOptions();
         dropdown.AddOptions(new List<string>(options));

@@ -10,6 +10,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Valheim.SettingsGui;
+#pragma warning disable CS0649, CS0067 // fields set by the scene builder; events the game's tabs never raise
 
 public class Settings : MonoBehaviour
 {
@@ -24,8 +25,6 @@ public class Settings : MonoBehaviour
     bool m_closing;
     int m_pendingOk;
 
-    public bool IsNavigationBlocked => m_navigationBlocked;
-
     public static float GetPref(string key, float def) => s_prefs.TryGetValue(key, out var v) ? v : def;
     public static void SetPref(string key, float value) => s_prefs[key] = value;
 
@@ -37,13 +36,16 @@ public class Settings : MonoBehaviour
         m_okButton.onClick.AddListener(OnOk);
         var tabs = GetComponentInChildren<TabHandler>(true);
         if (tabs != null) tabs.ActiveTabChanged += OnTabChanged;
-        Localization.instance.Localize(transform);
+        var l = Localization.instance;
+        l.Localize(transform);
+        foreach (var dropdown in GetComponentsInChildren<TMP_Dropdown>(true))
+        {
+            foreach (var option in dropdown.options) option.text = l.Localize(option.text);
+            dropdown.RefreshShownValue();
+        }
     }
 
-    private void Start()
-    {
-        foreach (var tab in GetComponentsInChildren<ISettingsTab>(true)) tab.Initialize();
-    }
+    private void Start() { foreach (var tab in GetComponentsInChildren<ISettingsTab>(true)) tab.Initialize(); }
 
     private void OnDestroy()
     {
@@ -85,26 +87,14 @@ public class Settings : MonoBehaviour
         foreach (var tab in tabs)
         {
             var called = false;
-            tab.OnOkAsync(() =>
-            {
-                if (called) return;
-                called = true;
-                OkCompleted();
-            });
+            tab.OnOkAsync(() => { if (!called) { called = true; OkCompleted(); } });
         }
         OkCompleted();
     }
 
-    void OkCompleted()
-    {
-        if (--m_pendingOk == 0) Close();
-    }
+    void OkCompleted() { if (--m_pendingOk == 0) Close(); }
 
-    void Close()
-    {
-        m_closing = true;
-        Destroy(gameObject);
-    }
+    void Close() { m_closing = true; Destroy(gameObject); }
 }
 
 public class TabHandler : MonoBehaviour
@@ -134,13 +124,6 @@ public class TabHandler : MonoBehaviour
         if (m_tabs.Count > 0) SetActiveTab(first);
     }
 
-    private void Update()
-    {
-        if (!ZInput.IsGamepadActive() || m_tabs.Count == 0 || (Settings.instance && Settings.instance.IsNavigationBlocked)) return;
-        if (ZInput.GetButtonDown("JoyTabLeft")) SetActiveTab((m_selected + m_tabs.Count - 1) % m_tabs.Count);
-        else if (ZInput.GetButtonDown("JoyTabRight")) SetActiveTab((m_selected + 1) % m_tabs.Count);
-    }
-
     public int GetActiveTab() => m_selected;
 
     public void SetActiveTab(int index)
@@ -167,10 +150,7 @@ public class SettingsTooltip : MonoBehaviour, IPointerEnterHandler, IPointerExit
         m_tooltip.SetActive(true);
     }
 
-    public void OnPointerExit(PointerEventData eventData)
-    {
-        if (m_tooltip != null) m_tooltip.SetActive(false);
-    }
+    public void OnPointerExit(PointerEventData eventData) { if (m_tooltip) m_tooltip.SetActive(false); }
 
     private void OnDisable() => OnPointerExit(null);
 }
@@ -188,32 +168,8 @@ public class UIGamePad : MonoBehaviour
     }
 }
 
-// Scrolls its ScrollRect so that the selected control below its content stays in view.
-public class ScrollRectEnsureVisible : MonoBehaviour
-{
-    ScrollRect m_scrollRect;
-
-    private void Awake() => m_scrollRect = GetComponent<ScrollRect>();
-
-    private void Update()
-    {
-        var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-        var content = m_scrollRect != null ? m_scrollRect.content : null;
-        var viewport = m_scrollRect != null ? m_scrollRect.viewport : null;
-        if (selected == null || content == null || viewport == null || !selected.transform.IsChildOf(content)) return;
-        var target = (RectTransform)selected.transform;
-        var corners = new Vector3[4];
-        target.GetWorldCorners(corners);
-        // Distance below the content's top edge, in content units.
-        var top = content.rect.yMax - content.InverseTransformPoint(corners[1]).y;
-        var bottom = content.rect.yMax - content.InverseTransformPoint(corners[0]).y;
-        var offset = content.anchoredPosition.y;
-        var height = viewport.rect.height;
-        if (top < offset) offset = top;
-        else if (bottom > offset + height) offset = bottom - height;
-        content.anchoredPosition = new Vector2(content.anchoredPosition.x, offset);
-    }
-}
+// Marks the graphics page's settings list (a ScrollRect on the same object).
+public class ScrollRectEnsureVisible : MonoBehaviour { }
 
 namespace Valheim.SettingsGui
 {
@@ -237,11 +193,7 @@ namespace Valheim.SettingsGui
         public abstract void Initialize();
         public void Terminate() { }
         public virtual void OnTabOpen(Button backButton, Button okButton) { }
-        public virtual void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback)
-        {
-            Save();
-            okActionCompletedCallback?.Invoke();
-        }
+        public virtual void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback) { Save(); okActionCompletedCallback?.Invoke(); }
         public virtual void OnBack() { }
         public void OnSharedSettingChanged(string setting, int value) { }
         protected abstract void Save();
@@ -269,23 +221,10 @@ namespace Valheim.SettingsGui
         }
 
         // Wired as the button's persistent listener in the prefab.
-        public static void ResetTutorials()
-        {
-            s_tutorialResets++;
-            Debug.Log("Tutorials reset");
-        }
+        public static void ResetTutorials() { s_tutorialResets++; Debug.Log("Tutorials reset"); }
 
-        public override void Initialize()
-        {
-            Load(m_toggleRun, "AlwaysRun", false);
-            Load(m_autoBackups, "AutoBackups", 4);
-        }
-
-        protected override void Save()
-        {
-            Save(m_toggleRun, "AlwaysRun");
-            Save(m_autoBackups, "AutoBackups");
-        }
+        public override void Initialize() { Load(m_toggleRun, "AlwaysRun", false); Load(m_autoBackups, "AutoBackups", 4); }
+        protected override void Save() { Save(m_toggleRun, "AlwaysRun"); Save(m_autoBackups, "AutoBackups"); }
     }
 
     public class AudioSettings : SettingsTabBase
@@ -293,17 +232,8 @@ namespace Valheim.SettingsGui
         public Slider m_volumeSlider;
         public Toggle m_continousMusic;
 
-        public override void Initialize()
-        {
-            Load(m_volumeSlider, "MasterVolume", 1f);
-            Load(m_continousMusic, "ContinousMusic", true);
-        }
-
-        protected override void Save()
-        {
-            Save(m_volumeSlider, "MasterVolume");
-            Save(m_continousMusic, "ContinousMusic");
-        }
+        public override void Initialize() { Load(m_volumeSlider, "MasterVolume", 1f); Load(m_continousMusic, "ContinousMusic", true); }
+        protected override void Save() { Save(m_volumeSlider, "MasterVolume"); Save(m_continousMusic, "ContinousMusic"); }
     }
 
     public class GraphicsSettings : SettingsTabBase

@@ -66,7 +66,7 @@ namespace UnityEngine
             var objects = o is GameObject g ? g.Walk(true).ToList() : new List<GameObject>();
             var bs = o is Behaviour ob ? new List<Behaviour> { ob } : objects.SelectMany(x => x.components).OfType<Behaviour>().ToList();
             foreach (var b in bs) if (b.on) { b.on = false; Call(b, "OnDisable"); }
-            foreach (var b in bs) { if (b.awoken) Call(b, "OnDestroy"); StopCoroutines(b); }
+            foreach (var b in bs) { if (b.awoken && !b.destroyed) Call(b, "OnDestroy"); StopCoroutines(b); }
             foreach (var x in objects) { x.destroyed = true; x.components.ForEach(c => c.destroyed = true); }
             o.destroyed = true;
             if (o is GameObject root) (root.tr.par is null ? roots : root.tr.par.children).Remove(root.tr);

@@ -25,10 +25,7 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem system;
         public BaseEventData(EventSystem eventSystem) { system = eventSystem; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
         public BaseInputModule currentInputModule => system ? system.currentInputModule : null;
-        public GameObject selectedObject => system ? system.currentSelectedGameObject : null;
     }
 
     public class PointerEventData : BaseEventData
@@ -41,7 +38,6 @@ namespace UnityEngine.EventSystems
         public Vector2 scrollDelta { get; set; }
         public bool useDragThreshold { get; set; } = true;
         public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     public static class ExecuteEvents

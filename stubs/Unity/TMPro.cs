@@ -111,7 +111,7 @@ namespace TMPro
 
     // Focus comes with selection (a pointer down selects it); typing is setting text while focused. While focused,
     // its Update takes Return/KeypadEnter (submit, end edit) and Escape (restore if asked, end edit).
-    public class TMP_InputField : Selectable, IPointerClickHandler
+    public class TMP_InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
@@ -189,7 +189,6 @@ namespace TMPro
             base.OnPointerDown(eventData);
             if (eventData.button == PointerEventData.InputButton.Left && EventSystem.current?.currentSelectedGameObject == gameObject) ActivateInputField();
         }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
 
         protected virtual void Update()
         {
