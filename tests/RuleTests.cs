@@ -100,7 +100,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Checklist_summary_and_height_follow_the_selection_and_the_grid()
+        public void Checklist_summary_height_and_drawer_follow_the_selection_and_the_grid()
         {
             Assert.Equal(98f, ConfigurationGuiTemplates.ToggleGridHeight(5, 2, 30f, 4f));
             Assert.Equal(64f, ConfigurationGuiTemplates.ToggleGridHeight(4, 2, 30f, 4f));
@@ -116,6 +116,12 @@ namespace Tests
             Host.Click("Row:Lists/Fruits>Summary");
             Assert.Equal(30f, layout.preferredHeight);
             Assert.Equal("+ 3: APPLE, PLUM, Kiwi", Host.Text("Row:Lists/Fruits>Summary"));
+
+            // ConfigurationManager's own window draws the same drawer as one toggle per element.
+            var entry = Host.Entry("Lists", "Fruits");
+            Engine.ClickGui("PEAR");
+            ((ConfigurationManagerAttributes)entry.Description.Tags[0]).CustomDrawer(entry);
+            Assert.Equal(new[] { "Kiwi", "Plum", "Apple", "Pear" }, (StringList)entry.BoxedValue);
         }
     }
 }

@@ -12,17 +12,11 @@ using UnityEngine.UI;
 public static class ZInput
 {
     static bool s_gamepadActive;
-    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
-    {
-        { "JoyButtonA", KeyCode.JoystickButton0 }, { "JoyButtonB", KeyCode.JoystickButton1 },
-        { "JoyButtonX", KeyCode.JoystickButton2 }, { "JoyButtonY", KeyCode.JoystickButton3 },
-    };
+    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode> { { "JoyButtonB", KeyCode.JoystickButton1 } };
 
     public static bool IsGamepadActive() => s_gamepadActive;
     public static void SetGamepadActive(bool active) => s_gamepadActive = active;
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var key) && Input.GetKeyDown(key);
 }
 
@@ -72,7 +66,6 @@ public class Localization
 
     public static void Reset() => s_instance = null;
     public string GetSelectedLanguage() => m_language;
-    public List<string> GetLanguages() => new List<string>(s_languages);
 
     public void SetLanguage(string language) { if (SetupLanguage(language)) OnLanguageChange?.Invoke(); }
 

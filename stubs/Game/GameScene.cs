@@ -171,7 +171,6 @@ public static class GameScene
         var back = Button("Back", panel, "$menu_back", 200, 40, -110, -410);
         var pad = back.gameObject.AddComponent<UIGamePad>();
         pad.m_hint = KeyHint(back.transform, "B", -125);
-        pad.m_zinputKey = "JoyButtonB";
         SetPrivate(settings, "m_backButton", back);
         SetPrivate(settings, "m_okButton", Button("Ok", panel, "$menu_ok", 200, 40, 110, -410));
         return root.gameObject;

@@ -15,8 +15,6 @@ using Valheim.SettingsGui;
 public class Settings : MonoBehaviour
 {
     public static Settings instance;
-    // Saved settings values (the game's player prefs), kept for the process.
-    static readonly Dictionary<string, float> s_prefs = new Dictionary<string, float>();
 
     [SerializeField] private Button m_backButton;
     [SerializeField] private Button m_okButton;
@@ -24,9 +22,6 @@ public class Settings : MonoBehaviour
     bool m_navigationBlocked;
     bool m_closing;
     int m_pendingOk;
-
-    public static float GetPref(string key, float def) => s_prefs.TryGetValue(key, out var v) ? v : def;
-    public static void SetPref(string key, float value) => s_prefs[key] = value;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -109,7 +104,6 @@ public class TabHandler : MonoBehaviour
     }
 
     public List<Tab> m_tabs = new List<Tab>();
-    int m_selected = -1;
     public event Action<TabHandler, int> ActiveTabChanged;
 
     private void Awake()
@@ -124,11 +118,8 @@ public class TabHandler : MonoBehaviour
         if (m_tabs.Count > 0) SetActiveTab(first);
     }
 
-    public int GetActiveTab() => m_selected;
-
     public void SetActiveTab(int index)
     {
-        m_selected = index;
         for (var i = 0; i < m_tabs.Count; i++)
             if (m_tabs[i].m_page != null) m_tabs[i].m_page.gameObject.SetActive(i == index);
         m_tabs[index].m_onClick?.Invoke();
@@ -159,7 +150,6 @@ public class SettingsTooltip : MonoBehaviour, IPointerEnterHandler, IPointerExit
 public class UIGamePad : MonoBehaviour
 {
     public GameObject m_hint;
-    public string m_zinputKey;
 
     private void Update()
     {
@@ -186,23 +176,16 @@ namespace Valheim.SettingsGui
         void OnSharedSettingChanged(string setting, int value);
     }
 
-    // Common plumbing of the game's tabs: values load on Initialize and save on OK.
+    // Common plumbing of the game's tabs: OK hears back at once.
     public abstract class SettingsTabBase : MonoBehaviour, ISettingsTab
     {
         public event Action<string, int> SharedSettingChanged;
-        public abstract void Initialize();
+        public void Initialize() { }
         public void Terminate() { }
-        public virtual void OnTabOpen(Button backButton, Button okButton) { }
-        public virtual void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback) { Save(); okActionCompletedCallback?.Invoke(); }
-        public virtual void OnBack() { }
+        public void OnTabOpen(Button backButton, Button okButton) { }
+        public virtual void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback) => okActionCompletedCallback?.Invoke();
+        public void OnBack() { }
         public void OnSharedSettingChanged(string setting, int value) { }
-        protected abstract void Save();
-        protected static void Load(Toggle t, string key, bool def) { if (t) t.SetIsOnWithoutNotify(Settings.GetPref(key, def ? 1 : 0) != 0); }
-        protected static void Load(Slider s, string key, float def) { if (s) s.SetValueWithoutNotify(Settings.GetPref(key, def)); }
-        protected static void Load(TMP_Dropdown d, string key, int def) { if (d) d.SetValueWithoutNotify((int)Settings.GetPref(key, def)); }
-        protected static void Save(Toggle t, string key) { if (t) Settings.SetPref(key, t.isOn ? 1 : 0); }
-        protected static void Save(Slider s, string key) { if (s) Settings.SetPref(key, s.value); }
-        protected static void Save(TMP_Dropdown d, string key) { if (d) Settings.SetPref(key, d.value); }
     }
 
     public class GameplaySettings : SettingsTabBase
@@ -212,7 +195,6 @@ namespace Valheim.SettingsGui
         public Button m_radialSettingsButton;
         public Slider m_autoBackups;
         public GameObject m_radialPanel;
-        public static int s_tutorialResets;
 
         private void Awake()
         {
@@ -221,19 +203,13 @@ namespace Valheim.SettingsGui
         }
 
         // Wired as the button's persistent listener in the prefab.
-        public static void ResetTutorials() { s_tutorialResets++; Debug.Log("Tutorials reset"); }
-
-        public override void Initialize() { Load(m_toggleRun, "AlwaysRun", false); Load(m_autoBackups, "AutoBackups", 4); }
-        protected override void Save() { Save(m_toggleRun, "AlwaysRun"); Save(m_autoBackups, "AutoBackups"); }
+        public static void ResetTutorials() => Debug.Log("Tutorials reset");
     }
 
     public class AudioSettings : SettingsTabBase
     {
         public Slider m_volumeSlider;
         public Toggle m_continousMusic;
-
-        public override void Initialize() { Load(m_volumeSlider, "MasterVolume", 1f); Load(m_continousMusic, "ContinousMusic", true); }
-        protected override void Save() { Save(m_volumeSlider, "MasterVolume"); Save(m_continousMusic, "ContinousMusic"); }
     }
 
     public class GraphicsSettings : SettingsTabBase
@@ -241,13 +217,9 @@ namespace Valheim.SettingsGui
         public TMP_Dropdown m_renderScaleDropdown;
         public ScrollRectEnsureVisible m_settingsListScrollRectEnsureVisible;
 
-        public override void Initialize() => Load(m_renderScaleDropdown, "RenderScale", 2);
-        protected override void Save() => Save(m_renderScaleDropdown, "RenderScale");
-
         // Applying graphics takes a frame, so OK hears back one frame later.
         public override void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback)
         {
-            Save();
             var host = Settings.instance;
             if (host != null && host.isActiveAndEnabled) host.StartCoroutine(CallBackNextFrame(okActionCompletedCallback));
             else okActionCompletedCallback?.Invoke();
@@ -263,8 +235,5 @@ namespace Valheim.SettingsGui
     public class RadialSettings : SettingsTabBase
     {
         public TMP_Dropdown m_radialSize;
-
-        public override void Initialize() => Load(m_radialSize, "RadialSize", 1);
-        protected override void Save() => Save(m_radialSize, "RadialSize");
     }
 }

@@ -154,14 +154,6 @@ namespace UnityEngine
         static PointerEventData Event(GameObject target, PointerEventData.InputButton b) => new PointerEventData(EventSystem.current) { button = b, pointerEnter = target };
 
         public static void ClickGui(string label) => guiClicks.Add(label);
-
-        public static void Reset()
-        {
-            foreach (var r in roots.ToList()) if (r) DestroyNow(r.gameObject);
-            roots.Clear(); coroutines.Clear(); pendingDestroy.Clear(); hovered.Clear(); guiClicks.Clear();
-            held.Clear(); down.Clear(); up.Clear();
-            EventSystem.current = null;
-        }
     }
 
     public static class Time
@@ -178,7 +170,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode k) => Engine.GetKey(k);
         public static bool GetKeyDown(KeyCode k) => Engine.GetKeyDown(k);
         public static bool GetKeyUp(KeyCode k) => Engine.GetKeyUp(k);
-        public static Vector3 mousePosition => Vector3.zero;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -203,6 +194,5 @@ namespace UnityEngine
     public static class GUILayout
     {
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Engine.guiClicks.Remove(text) ? !value : value;
-        public static bool Button(string text, params GUILayoutOption[] options) => Engine.guiClicks.Remove(text);
     }
 }
