@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using ModUtils;

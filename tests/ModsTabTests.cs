@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using ModUtils;
 using TMPro;
 using UnityEngine;
@@ -188,7 +185,9 @@ namespace Tests
             Assert.Equal(Example.Features.Map | Example.Features.Compass | Example.Features.Clock, Host.Entry("Lists", "Features").BoxedValue);
             Assert.Equal(new[] { "Ann", "Cid" }, (StringList)Host.Entry("Lists", "Names").BoxedValue);
             Assert.Equal(new[] { "Apple", "Pear" }, (StringList)Host.Entry("Lists", "Fruits").BoxedValue);
-            Assert.Contains("Toggle key = K + LeftControl", File.ReadAllText(Host.Example.Config.ConfigFilePath));
+            var restarted = new ConfigFile(Host.Example.Config.ConfigFilePath, false);
+            Assert.Equal(new[] { "Ann", "Cid" }, restarted.Bind("Lists", "Names", new StringList(new string[0])).Value);
+            Assert.Equal(new KeyboardShortcut(KeyCode.K, KeyCode.LeftControl), restarted.Bind("Keys", "Toggle key", KeyboardShortcut.Empty).Value);
 
             Host.Click("Row:General/Count>Reset");
             Assert.Equal(3, (int)slider.value);
