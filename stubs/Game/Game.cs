@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): input, localization, popups, menus, the text dialog, the texts dialog and
+// Stand-in for the game: input, localization, popups, menus, the text dialog, the texts dialog and
 // portals with their world data; plain code that lets the project's code run; not the game.
 using System;
 using System.Collections.Generic;

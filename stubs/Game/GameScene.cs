@@ -1,4 +1,4 @@
-// Stand-in for the game's scene and prefabs (what Valheim loads from its assets), built in code: the main menu
+// Stand-in for the game's scene and prefabs (what the game loads from its assets), built in code: the main menu
 // with the settings and feedback prefabs, the HUD with the text dialog and the texts dialog, the popup, an
 // EventSystem and the world's portals. Stand-in-only API; not the game.
 using System.Collections.Generic;

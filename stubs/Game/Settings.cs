@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim) settings screen: Settings, TabHandler, the settings tabs and their helpers,
+// Stand-in for the game's settings screen: Settings, TabHandler, the settings tabs and their helpers,
 // plain behaviours that let the project's code run; not the game.
 using System;
 using System.Collections;
