@@ -29,14 +29,16 @@ namespace BetterPortal
             _portal = portal;
         }
 
+        private ZDO Zdo => _portal.GetComponent<ZNetView>().GetZDO();
+
         public string GetText()
         {
-            return _portal.GetComponent<ZNetView>().GetZDO().GetString(ZdoTags.DestTag);
+            return Zdo.GetString(ZdoTags.DestTag);
         }
 
         public void SetText(string text)
         {
-            _portal.GetComponent<ZNetView>().GetZDO().Set(ZdoTags.DestTag, text);
+            Zdo.Set(ZdoTags.DestTag, text);
         }
 
         // The portal's own tag, as the game's tag dialog edits it.

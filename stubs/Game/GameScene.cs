@@ -212,9 +212,7 @@ public static class GameScene
     {
         var input = Stretch("TextInput", hud).gameObject.AddComponent<TextInput>();
         var panel = Stretch("Panel", input.transform);
-        Img(Stretch("Blocker", panel), new Color(0, 0, 0, 0.5f));
-        var frame = Rect("Frame", panel, 500, 160);
-        Img(frame, Frame);
+        var frame = DialogFrame(panel, 500, 160);
         input.m_panel = panel.gameObject;
         input.m_topic = Text(Rect("Topic", frame, 460, 40, 0, 50), "Text", "", 28, TextAlignmentOptions.Center);
         input.m_inputField = InputField<GUIFramework.GuiInputField>("InputField", frame, "", 300, 36, 0, -10);
@@ -236,9 +234,7 @@ public static class GameScene
     {
         var popup = root.AddComponent<UnifiedPopup>();
         var panel = Stretch("Popup", root.transform);
-        Img(Stretch("Blocker", panel), new Color(0, 0, 0, 0.5f));
-        var frame = Rect("Frame", panel, 600, 300);
-        Img(frame, Frame);
+        var frame = DialogFrame(panel, 600, 300);
         popup.m_popup = panel.gameObject;
         popup.m_header = Text(Rect("Header", frame, 560, 50, 0, 110), "Text", "", 30, TextAlignmentOptions.Center);
         popup.m_text = Text(Rect("Body", frame, 560, 120, 0, 20), "Text", "", 22, TextAlignmentOptions.Center);
@@ -248,6 +244,15 @@ public static class GameScene
     }
 
     // ---- building blocks ----
+
+    // A full-screen blocker behind a framed dialog of the given size.
+    static RectTransform DialogFrame(RectTransform panel, float width, float height)
+    {
+        Img(Stretch("Blocker", panel), new Color(0, 0, 0, 0.5f));
+        var frame = Rect("Frame", panel, width, height);
+        Img(frame, Frame);
+        return frame;
+    }
 
     static GameObject Root(string name, bool canvas)
     {
