@@ -297,8 +297,9 @@ namespace ModUtils
         // Stages the value a drag ended on.
         private void OnReleased()
         {
-            // A release on a disabled slider stages nothing.
-            if (_slider.interactable)
+            // A release on a disabled slider stages nothing, and neither does one whose drag left
+            // the field on the text Refresh showed, such as a click that did not move the handle.
+            if (_slider.interactable && !string.Equals(_field.Input.text, _shown, StringComparison.Ordinal))
             {
                 Commit(ToEntryValue(_slider.value));
             }

@@ -70,6 +70,13 @@ namespace Tests
                 }
                 Host.Click("Footer>Apply");
                 Assert.Equal(1.23f, Host.Entry("General", "Speed").BoxedValue);
+
+                // A click that leaves the handle where it is stages nothing, whatever the decimals.
+                Host.Type("Row:General/Speed>Value", "1.555");
+                Host.Click("Footer>Apply");
+                Host.Click(slider.gameObject);
+                Assert.Equal("1.555", Host.Get<TMP_InputField>("Row:General/Speed>Value").text);
+                Assert.False(Host.Interactable("Footer>Apply"));
             }
             finally
             {
