@@ -53,7 +53,7 @@ namespace ModUtils
       // binding.
       if (_shortcut) {
         _clear = ConfigurationGuiTemplates.Clone(templates.Button, slot, "Clear");
-        ConfigurationGuiTemplates.SetLabel(_clear, ConfigurationGui.Translate("@config_gui_clear"));
+        ConfigurationGuiTemplates.SetLabel(_clear, ConfigurationGui.Translate(ConfigurationGui.ClearKey));
         ConfigurationGuiTemplates.SetFixedButtonLabel(_clear, templates.Label,
           ClearWidth, TextAlignmentOptions.Center);
         ConfigurationGuiTemplates.AddLayout(_clear.gameObject, ClearWidth, -1,
@@ -71,7 +71,7 @@ namespace ModUtils
     {
       string text;
       if (IsCapturing) {
-        text = ConfigurationGui.Translate("@config_gui_press_key");
+        text = ConfigurationGui.Translate(ConfigurationGui.PressKeyKey);
       }
       else if (_shortcut) {
         text = ((KeyboardShortcut)Value).ToString();

@@ -152,8 +152,8 @@ namespace ModUtils
             try
             {
                 var settings = Settings.instance;
-                var list = ConfigurationGui.FindChild(page, "List");
-                var panels = ConfigurationGui.FindChild(page, "Panels");
+                var list = ConfigurationGui.FindChild(page, ConfigurationGui.ListName);
+                var panels = ConfigurationGui.FindChild(page, ConfigurationGui.PanelsName);
                 if (settings == null || list == null || panels == null) return;
                 var templates = ConfigurationGuiTemplates.Find(settings);
                 // Everything the panel builds is copied from these two templates, so without them
@@ -263,8 +263,8 @@ namespace ModUtils
                 Close();
                 return;
             }
-            var header = ConfigurationGui.Translate("@config_gui_discard_header");
-            var question = ConfigurationGui.Translate("@config_gui_discard_question");
+            var header = ConfigurationGui.Translate(ConfigurationGui.DiscardHeaderKey);
+            var question = ConfigurationGui.Translate(ConfigurationGui.DiscardQuestionKey);
             // Recorded so OnDisable can remove this panel's popup if the panel is disabled while
             // it is still asking.
             _prompting = true;
@@ -432,7 +432,7 @@ namespace ModUtils
             title.text = string.Format("{0} v{1}", plugin.Name, plugin.Version);
             title.fontStyle = FontStyles.Bold;
             var hint = ConfigurationGuiTemplates.CreateText(transform, "Hint", bodyText, 0.85f);
-            hint.text = ConfigurationGui.Translate("@config_gui_staged_apply_hint");
+            hint.text = ConfigurationGui.Translate(ConfigurationGui.StagedApplyHintKey);
             // The hint is drawn at 75% of the template's alpha.
             hint.color = new Color(hint.color.r, hint.color.g, hint.color.b, hint.color.a * 0.75f);
             CreateFilter(templates, rowList.Any(x => x.Advanced));
@@ -505,7 +505,7 @@ namespace ModUtils
                 // Escape keeps the typed search text instead of reverting it.
                 _search.Input.restoreOriginalTextOnEscape = false;
                 if (_search.Input.placeholder is TMP_Text placeholder)
-                    placeholder.text = ConfigurationGui.Translate("@config_gui_search");
+                    placeholder.text = ConfigurationGui.Translate(ConfigurationGui.SearchPlaceholderKey);
                 ConfigurationGuiTemplates.AddLayout(_search.Input.gameObject, EditorMinWidth, -1f, 0f,
                     fieldHeight, 1f, -1f);
                 _search.Input.onValueChanged.AddListener(_ => ApplyFilter());
@@ -519,7 +519,7 @@ namespace ModUtils
             if (!showToggle) return;
             var row = ConfigurationGuiTemplates.Clone(templates.Toggle, filter, "ShowAdvanced");
             var label = ConfigurationGuiTemplates.LayOutToggleItem(
-                row, templates.Toggle, templates.Label, ConfigurationGui.Translate("@config_gui_show_advanced"));
+                row, templates.Toggle, templates.Label, ConfigurationGui.Translate(ConfigurationGui.ShowAdvancedKey));
             if (label != null)
                 label.overflowMode = TextOverflowModes.Overflow;
             // The width is the label's left offset plus the text's preferred width. With no label,
@@ -613,12 +613,12 @@ namespace ModUtils
             layout.childForceExpandWidth = false;
             layout.childForceExpandHeight = false;
             ConfigurationGuiTemplates.AddLayout(footer.gameObject, -1f, height, -1f, height, -1f, -1f);
-            _resetAll = CreateFooterButton(sample, footer, "ResetAll", "@config_gui_reset_all", width, height,
+            _resetAll = CreateFooterButton(sample, footer, "ResetAll", ConfigurationGui.ResetAllKey, width, height,
                 ResetAll);
             ConfigurationGuiTemplates.AddLayout(ConfigurationGuiTemplates.CreateRect("Gap", footer).gameObject,
                 flexibleWidth: 1f);
-            _apply = CreateFooterButton(sample, footer, "Apply", "@config_gui_apply", width, height, Apply);
-            CreateFooterButton(sample, footer, "Back", "@config_gui_back", width, height, Leave);
+            _apply = CreateFooterButton(sample, footer, "Apply", ConfigurationGui.ApplyKey, width, height, Apply);
+            CreateFooterButton(sample, footer, "Back", ConfigurationGui.BackKey, width, height, Leave);
         }
 
         static UnityEngine.UI.Button CreateFooterButton(UnityEngine.UI.Button source, Transform footer,
@@ -751,7 +751,7 @@ namespace ModUtils
             if (row.Editable)
             {
                 var reset = ConfigurationGuiTemplates.Clone(templates.Button, rowRect, "Reset");
-                ConfigurationGuiTemplates.SetLabel(reset, ConfigurationGui.Translate("@config_gui_reset"));
+                ConfigurationGuiTemplates.SetLabel(reset, ConfigurationGui.Translate(ConfigurationGui.ResetKey));
                 ConfigurationGuiTemplates.SetFixedButtonLabel(reset, templates.Label, resetWidth, TextAlignmentOptions.Center);
                 ConfigurationGuiTemplates.AddLayout(
                     reset.gameObject,
@@ -767,7 +767,7 @@ namespace ModUtils
             {
                 editor.SetInteractable(false);
                 var marker = ConfigurationGuiTemplates.CreateText(rowRect, "ReadOnly", templates.Label, 0.85f);
-                marker.text = ConfigurationGui.Translate("@config_gui_read_only");
+                marker.text = ConfigurationGui.Translate(ConfigurationGui.ReadOnlyKey);
                 marker.alignment = TextAlignmentOptions.Center;
                 ConfigurationGuiTemplates.AddLayout(
                     marker.gameObject,

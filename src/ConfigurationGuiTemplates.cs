@@ -489,7 +489,7 @@ internal sealed partial class ConfigurationGuiTemplates
         // Any ancestor with exactly this name, up to the root, counts as inside the mods page.
         for (Transform current = transform; current != null; current = current.parent)
         {
-            if (string.Equals(current.name, "ModUtils.ModsTab.v1", StringComparison.Ordinal)) return true;
+            if (string.Equals(current.name, ConfigurationGui.PageName, StringComparison.Ordinal)) return true;
         }
         return false;
     }
