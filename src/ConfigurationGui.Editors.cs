@@ -515,12 +515,12 @@ namespace ModUtils
             if (Entry.SettingType == typeof(Color))
             {
                 // Color values get a sample beside the text.
-                _swatch = ConfigurationGuiSwatch.Create(slot, rect, 30f);
+                _swatch = ConfigurationGuiSwatch.Create(slot, rect, ConfigurationGuiTemplates.DefaultControlHeight);
             }
 
             Refresh();
 
-            return 30f;
+            return ConfigurationGuiTemplates.DefaultControlHeight;
         }
 
         internal override void Refresh()

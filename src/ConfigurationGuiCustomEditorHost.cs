@@ -49,7 +49,7 @@ namespace ModUtils
             // Added before Build, as the editor contract promises: the slot controls the width and
             // height of its children.
             var group = slot.gameObject.AddComponent<VerticalLayoutGroup>();
-            group.spacing = 4f;
+            group.spacing = ConfigurationGuiWidgets.Spacing;
             group.childAlignment = TextAnchor.UpperLeft;
             group.childControlWidth = true;
             group.childControlHeight = true;

@@ -723,7 +723,8 @@ namespace ModUtils
             var controlHeight = editor.Build(editorRect, templates);
             // The editor's line height is used when it reports one, otherwise the control height.
             // The result is never below 30.
-            var rowHeight = Mathf.Max(editor.LineHeight > 0f ? editor.LineHeight : controlHeight, 30f);
+            var rowHeight = Mathf.Max(editor.LineHeight > 0f ? editor.LineHeight : controlHeight,
+                ConfigurationGuiTemplates.DefaultControlHeight);
             var resetWidth = ResetWidth;
             var editorHeight = Mathf.Max(controlHeight, rowHeight);
             ConfigurationGuiTemplates.AddLayout(
