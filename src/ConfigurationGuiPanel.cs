@@ -309,7 +309,7 @@ namespace ModUtils
 
         void ApplyFilter()
         {
-            var text = (object)_search != null ? _search.Input.text : "";
+            var text = _search != null ? _search.Input.text : "";
             // Text that is empty or only spaces gives zero terms, which turns search mode off.
             _searchTerms = (text ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var searching = _searchTerms.Length > 0;
@@ -360,7 +360,7 @@ namespace ModUtils
             if (_unbuiltRows.Count > 0) BuildRows();
             if (Time.unscaledTime >= _unfoldTime) UnfoldDescription();
             // Any mouse button press folds an unfolded description.
-            if (_hoveredRow != null) if (ZInput.GetKeyDown(KeyCode.Mouse0) || ZInput.GetKeyDown(KeyCode.Mouse1) || ZInput.GetKeyDown(KeyCode.Mouse2)) FoldDescription();
+            if (_hoveredRow != null && (ZInput.GetKeyDown(KeyCode.Mouse0) || ZInput.GetKeyDown(KeyCode.Mouse1) || ZInput.GetKeyDown(KeyCode.Mouse2))) FoldDescription();
             // Return unless Escape or controller B was pressed and neither the search field nor an
             // editor takes the key.
             if (_closed || (!ZInput.GetKeyDown(KeyCode.Escape) && !ZInput.GetButtonDown("JoyButtonB")) || IsEscapeConsumed()) return;
@@ -703,8 +703,8 @@ namespace ModUtils
             // the gaps between children.
             rowRect.gameObject.AddComponent<Image>().color = Color.clear;
             var layout = rowRect.gameObject.AddComponent<HorizontalLayoutGroup>();
-            layout.padding = new RectOffset((int)RowSpacing, (int)RowSpacing, (int)RowPadding,
-                (int)RowPadding);
+            layout.padding = new RectOffset((int)RowSpacing, (int)RowSpacing, RowPadding,
+                RowPadding);
             layout.spacing = RowSpacing;
             layout.childAlignment = TextAnchor.UpperLeft;
             layout.childControlWidth = true;
@@ -725,7 +725,6 @@ namespace ModUtils
             // The result is never below 30.
             var rowHeight = Mathf.Max(editor.LineHeight > 0f ? editor.LineHeight : controlHeight,
                 ConfigurationGuiTemplates.DefaultControlHeight);
-            var resetWidth = ResetWidth;
             var editorHeight = Mathf.Max(controlHeight, rowHeight);
             ConfigurationGuiTemplates.AddLayout(
                 name.gameObject,
@@ -753,12 +752,12 @@ namespace ModUtils
             {
                 var reset = ConfigurationGuiTemplates.Clone(templates.Button, rowRect, "Reset");
                 ConfigurationGuiTemplates.SetLabel(reset, ConfigurationGui.Translate(ConfigurationGui.ResetKey));
-                ConfigurationGuiTemplates.SetFixedButtonLabel(reset, templates.Label, resetWidth, TextAlignmentOptions.Center);
+                ConfigurationGuiTemplates.SetFixedButtonLabel(reset, templates.Label, ResetWidth, TextAlignmentOptions.Center);
                 ConfigurationGuiTemplates.AddLayout(
                     reset.gameObject,
-                    resetWidth,
+                    ResetWidth,
                     -1f,
-                    resetWidth,
+                    ResetWidth,
                     rowHeight,
                     -1f,
                     -1f);
@@ -772,9 +771,9 @@ namespace ModUtils
                 marker.alignment = TextAlignmentOptions.Center;
                 ConfigurationGuiTemplates.AddLayout(
                     marker.gameObject,
-                    resetWidth,
+                    ResetWidth,
                     rowHeight,
-                    resetWidth,
+                    ResetWidth,
                     -1f,
                     -1f,
                     -1f);
