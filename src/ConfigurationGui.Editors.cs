@@ -418,15 +418,15 @@ namespace ModUtils
         /// </summary>
         private static void HideVanillaTitle(TMP_Dropdown dropdown)
         {
-            var ground = new List<Transform>();
+            var kept = new List<Transform>();
             if (dropdown.captionText != null)
             {
-                ground.Add(dropdown.captionText.transform);
+                kept.Add(dropdown.captionText.transform);
             }
 
             if (dropdown.itemText != null)
             {
-                ground.Add(dropdown.itemText.transform);
+                kept.Add(dropdown.itemText.transform);
             }
 
             foreach (var text in dropdown.GetComponentsInChildren<TMP_Text>(true))
@@ -439,7 +439,7 @@ namespace ModUtils
 
                 // IsChildOf also holds for the transform itself, so this skips the caption and
                 // item text as well as their ancestors, whose hiding would hide them too.
-                if (ground.Any(x => x.IsChildOf(transform)))
+                if (kept.Any(x => x.IsChildOf(transform)))
                 {
                     continue;
                 }

@@ -252,9 +252,9 @@ internal sealed partial class ConfigurationGuiTemplates
             // Min and preferred height are both itemHeight, so every line keeps the same height.
             AddLayout(line.gameObject, -1f, itemHeight, -1f, itemHeight, -1f);
 
-            for (int column_index = 0; column_index < columns; column_index++)
+            for (int columnIndex = 0; columnIndex < columns; columnIndex++)
             {
-                int option = start + column_index;
+                int option = start + columnIndex;
                 if (option >= labels.Count)
                 {
                     RectTransform filler = CreateRect("Filler", line);

@@ -308,14 +308,14 @@ namespace BetterPortal
                     }
                 }
 
-            PortalTagListRow behaviour2 = row.AddComponent<PortalTagListRow>();
-            behaviour2.Tag = tag;
+            PortalTagListRow tagRow = row.AddComponent<PortalTagListRow>();
+            tagRow.Tag = tag;
             // IsUsableRowPrefab already required the "selected" and "name" children, so these
             // lookups find them.
-            behaviour2.Highlight = Utils.FindChild(row.transform, "selected", Utils.IterativeSearchType.DepthFirst).gameObject;
-            behaviour2.Sfx = row.GetComponentInChildren<ButtonSfx>(true);
-            behaviour2.Button = hovered;
-            behaviour2.Clicked = OnRowClicked;
+            tagRow.Highlight = Utils.FindChild(row.transform, "selected", Utils.IterativeSearchType.DepthFirst).gameObject;
+            tagRow.Sfx = row.GetComponentInChildren<ButtonSfx>(true);
+            tagRow.Button = hovered;
+            tagRow.Clicked = OnRowClicked;
 
             Utils.FindChild(row.transform, "name", Utils.IterativeSearchType.DepthFirst).GetComponent<TMP_Text>().text =
                 CensorShittyWords.FilterUGC(tag, UGCType.DataPoint, 0L);
@@ -328,7 +328,7 @@ namespace BetterPortal
             rect.pivot = new Vector2(rect.pivot.x, 1f);
             // For example, index 2 at a pitch of 30 sits 60 below the content's top.
             rect.anchoredPosition = new Vector2(0f, -index * _pitch);
-            return behaviour2;
+            return tagRow;
         }
 
         private static void Layout(TextInput input, float width, int count)
