@@ -119,7 +119,7 @@ namespace ModUtils
     {
         private Toggle _toggle;
 
-        internal ConfigurationGuiToggleEditor(BepInEx.Configuration.ConfigEntryBase entry) : base(entry) { }
+        internal ConfigurationGuiToggleEditor(ConfigEntryBase entry) : base(entry) { }
 
         internal override float Build(RectTransform slot, ConfigurationGuiTemplates templates)
         {
@@ -183,7 +183,7 @@ namespace ModUtils
         private const float ValueWidth = 110f;
         private const float ValueSpacing = 8f;
 
-        internal ConfigurationGuiSliderEditor(BepInEx.Configuration.ConfigEntryBase entry,
+        internal ConfigurationGuiSliderEditor(ConfigEntryBase entry,
             float min, float max, bool wholeNumbers)
             : base(entry)
         {
@@ -364,7 +364,7 @@ namespace ModUtils
 
         private readonly List<object> _values = new List<object>();
 
-        internal ConfigurationGuiDropdownEditor(BepInEx.Configuration.ConfigEntryBase entry) : base(entry) { }
+        internal ConfigurationGuiDropdownEditor(ConfigEntryBase entry) : base(entry) { }
 
         internal override float Build(RectTransform slot, ConfigurationGuiTemplates templates)
         {
@@ -501,7 +501,7 @@ namespace ModUtils
         private ConfigurationGuiSwatch _swatch;
         private TMP_Text _text;
 
-        internal ConfigurationGuiReadOnlyEditor(BepInEx.Configuration.ConfigEntryBase entry) : base(entry) { }
+        internal ConfigurationGuiReadOnlyEditor(ConfigEntryBase entry) : base(entry) { }
 
         internal override bool IsEditable => false;
 

@@ -17,12 +17,12 @@ namespace ModUtils
     /// </summary>
     internal abstract class ConfigurationGuiEditor
     {
-        protected ConfigurationGuiEditor(BepInEx.Configuration.ConfigEntryBase entry)
+        protected ConfigurationGuiEditor(ConfigEntryBase entry)
         {
             Entry = entry;
         }
 
-        protected BepInEx.Configuration.ConfigEntryBase Entry { get; }
+        protected ConfigEntryBase Entry { get; }
 
         /// <summary>The staged value, falling back to the file's.</summary>
         protected object Value => Pending.Get(Entry);
@@ -36,7 +36,7 @@ namespace ModUtils
         internal float LineHeight { get; private protected set; }
 
         internal static ConfigurationGuiEditor Create(
-            BepInEx.Configuration.ConfigEntryBase entry, ConfigurationGuiPendingValues pending,
+            ConfigEntryBase entry, ConfigurationGuiPendingValues pending,
             ConfigurationGuiTemplates templates)
         {
             var editor = Select(entry, pending.PluginName, templates);
@@ -46,7 +46,7 @@ namespace ModUtils
         }
 
         internal static ConfigurationGuiEditor CreateReadOnly(
-            BepInEx.Configuration.ConfigEntryBase entry, ConfigurationGuiPendingValues pending)
+            ConfigEntryBase entry, ConfigurationGuiPendingValues pending)
         {
             // Skips Select, custom editors included, and always gives a read-only line.
             return new ConfigurationGuiReadOnlyEditor(entry) { Pending = pending };
@@ -55,7 +55,7 @@ namespace ModUtils
         // Picks the first editor that fits the setting's type and the available templates;
         // anything else falls back to a read-only line.
         private static ConfigurationGuiEditor Select(
-            BepInEx.Configuration.ConfigEntryBase entry, string pluginName,
+            ConfigEntryBase entry, string pluginName,
             ConfigurationGuiTemplates templates)
         {
             // The custom editor hook is asked first: false forces a read-only line, true with null

@@ -39,7 +39,7 @@ namespace ModUtils
         /// </summary>
         static bool _showAdvanced;
 
-        UnityEngine.UI.Button _apply;
+        Button _apply;
         bool _closed;
         TMP_Text _description;
         ConfigurationGuiFullDescription _fullDescription;
@@ -48,7 +48,7 @@ namespace ModUtils
         GameObject _panels;
         ConfigurationGuiPendingValues _pending;
         bool _prompting;
-        UnityEngine.UI.Button _resetAll;
+        Button _resetAll;
         ConfigurationGuiInputField _search;
         bool _searching;
         string[] _searchTerms = Array.Empty<string>();
@@ -67,7 +67,7 @@ namespace ModUtils
 
         sealed class Section
         {
-            internal Section(string category, UnityEngine.UI.Button header, TMP_Text headerLabel, RectTransform body)
+            internal Section(string category, Button header, TMP_Text headerLabel, RectTransform body)
             {
                 Category = category;
                 Header = header;
@@ -77,7 +77,7 @@ namespace ModUtils
 
             internal List<Row> Rows { get; } = new List<Row>();
             internal string Category { get; }
-            internal UnityEngine.UI.Button Header { get; }
+            internal Button Header { get; }
             internal TMP_Text HeaderLabel { get; }
             internal RectTransform Body { get; }
             internal bool Collapsed { get; set; }
@@ -621,7 +621,7 @@ namespace ModUtils
             CreateFooterButton(sample, footer, "Back", ConfigurationGui.BackKey, width, height, Leave);
         }
 
-        static UnityEngine.UI.Button CreateFooterButton(UnityEngine.UI.Button source, Transform footer,
+        static Button CreateFooterButton(Button source, Transform footer,
             string name, string labelKey, float width, float height, UnityEngine.Events.UnityAction onClick)
         {
             var button = ConfigurationGuiTemplates.Clone(source, footer, name);

@@ -219,7 +219,7 @@ internal sealed partial class ConfigurationGuiTemplates
                 Type fieldType = field.FieldType;
                 // Only concrete event types with a parameterless constructor can be recreated.
                 // Others keep their instance.
-                if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && fieldType.GetConstructor(Type.EmptyTypes) != null)
+                if (typeof(UnityEventBase).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && fieldType.GetConstructor(Type.EmptyTypes) != null)
                     field.SetValue(component, Activator.CreateInstance(fieldType));
             }
         }
